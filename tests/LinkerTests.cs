@@ -8,6 +8,7 @@ namespace DormeNex.SDS2
   public class LinkerTests
   {
     static readonly string installation = Path.Combine(AppContext.BaseDirectory, "installation");
+    static readonly string model_file = Path.Combine(installation, "DormeNex.SDS2.Model.dll");
 
     static Assembly Resolve(IDebugLogger logger, string binary_installation, string name)
     {
@@ -35,7 +36,7 @@ namespace DormeNex.SDS2
       Assert.True(Linker.Link(installation));
       // A version above the stand-in's: a copy another test already loaded cannot answer it alone.
       var model = Assembly.Load("DormeNex.SDS2.Model, Version=99.0.0.0");
-      Assert.Equal(Path.Combine(installation, "DormeNex.SDS2.Model.dll"), model.Location);
+      Assert.Equal(model_file, model.Location);
 
       error = Assert.Throws<LinkerException>(() => Linker.Link(installation));
       Assert.Equal("Cannot call DormeNex.SDS2.Linker.Link multiple times.", error.Message);
@@ -47,7 +48,7 @@ namespace DormeNex.SDS2
       var trace = Path.GetTempFileName();
       var first = Resolve(new NoLogger(), installation, "DormeNex.SDS2.Model, Version=1.0.0.0");
       var other = Resolve(new DebugFileLogger(trace), installation, "DormeNex.SDS2.Model, Version=9.9.0.0");
-      Assert.Equal(Path.Combine(installation, "DormeNex.SDS2.Model.dll"), first.Location);
+      Assert.Equal(model_file, first.Location);
       Assert.Same(first, other);
       Assert.Contains("=> cached assembly", Trace(trace));
     }
@@ -55,8 +56,7 @@ namespace DormeNex.SDS2
     [Fact]
     public void ResolveAnswersNullForWhatItDoesNotServe()
     {
-      var model = Path.Combine(installation, "DormeNex.SDS2.Model.dll");
-      File.Copy(model, Path.Combine(installation, "Other.Model.dll"), true);
+      File.Copy(model_file, Path.Combine(installation, "Other.Model.dll"), true);
       File.WriteAllText(Path.Combine(installation, "DormeNex.SDS2.Broken.dll"), "not an assembly");
       var trace = Path.GetTempFileName();
       var logger = new DebugFileLogger(trace);
