@@ -101,35 +101,38 @@ namespace DormeNex.SDS2
       if (asm_name.Name.StartsWith("DormeNex.SDS2."))
       {
         logger.Log(" ... starts with DormeNex.SDS2.");
-        // The cache is keyed on the simple name, so requests differing only in version or key
-        // share one loaded assembly.
-        if (our_assemblies.ContainsKey(asm_name.Name))
+        lock (our_assemblies)
         {
-          logger.Log("=> cached assembly");
-          logger.DecreaseDepth();
-          return our_assemblies[asm_name.Name];
-        }
-
-        // The file name is the simple name plus ".dll", e.g. DormeNex.SDS2.Model resolves to
-        // <bin>\DormeNex.SDS2.Model.dll.
-        string asm_path = Path.Combine(binary_installation, asm_name.Name) + ".dll";
-        logger.Log(" ... checking at " + asm_path);
-        if (File.Exists(asm_path))
-        {
-          logger.Log(" ... assembly exists");
-          try
+          // The cache is keyed on the simple name, so requests differing only in version or key
+          // share one loaded assembly.
+          if (our_assemblies.ContainsKey(asm_name.Name))
           {
-            logger.Log(" ... try loading");
-            Assembly asm = Assembly.LoadFrom(asm_path);
-            our_assemblies[asm_name.Name] = asm;
-            logger.Log("=> loaded assembly");
+            logger.Log("=> cached assembly");
             logger.DecreaseDepth();
-            return asm;
+            return our_assemblies[asm_name.Name];
           }
-          catch (Exception ex)
+
+          // The file name is the simple name plus ".dll", e.g. DormeNex.SDS2.Model resolves to
+          // <bin>\DormeNex.SDS2.Model.dll.
+          string asm_path = Path.Combine(binary_installation, asm_name.Name) + ".dll";
+          logger.Log(" ... checking at " + asm_path);
+          if (File.Exists(asm_path))
           {
-            // A load failure is only logged; the method then falls through and returns null.
-            logger.Log(" ... couldn't load assembly " + ex.Message);
+            logger.Log(" ... assembly exists");
+            try
+            {
+              logger.Log(" ... try loading");
+              Assembly asm = Assembly.LoadFrom(asm_path);
+              our_assemblies[asm_name.Name] = asm;
+              logger.Log("=> loaded assembly");
+              logger.DecreaseDepth();
+              return asm;
+            }
+            catch (Exception ex)
+            {
+              // A load failure is only logged; the method then falls through and returns null.
+              logger.Log(" ... couldn't load assembly " + ex.Message);
+            }
           }
         }
 
